@@ -106,7 +106,7 @@ namespace SoFunny.Server.Controllers
         [HttpGet("info")]
         public async Task<IActionResult> GetPostInfo(Guid postId)
         {
-            var post = await _context.Posts.Include(p => p.Creator).Include(p => p.Comments)
+            var post = await _context.Posts.Include(p => p.Creator).Include(p => p.Comments).ThenInclude(c => c.Creator)
                                      .FirstOrDefaultAsync(p => p.Id == postId);
 
             if (post == null)
