@@ -7,7 +7,7 @@ public class Post
     public ApplicationUser Creator { get; set; }
     public DateTime TimeCreated { get; set; }
     public int Score { get; set; }
-    public List<string> Tags { get; set; } = new();
+    public List<string> Tags { get; set; }
     public List<Comment> Comments { get; set; }
     public string Title { get; set; }
     public string Description { get; set; }
