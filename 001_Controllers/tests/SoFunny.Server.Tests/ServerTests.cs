@@ -76,6 +76,16 @@ namespace SoFunny.Server.Tests
             return await ReadAsync(await client.GetAsync($"api/post/info?postId={postId}"));
         }
 
+        private void UpdateDb(Action<ApplicationDbContext> update)
+        {
+            using var scope = _factory.Services.CreateScope();
+            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+            update(db);
+            db.SaveChanges();
+        }
+
+        private void MakeModerator() => UpdateDb(db => db.Users.Single(u => u.Email == _email).Role = "Moderator");
+
         private static Task<HttpResponseMessage> CommentAsync(HttpClient client, object comment)
         {
             return client.PostAsJsonAsync("api/post/comment", comment);
@@ -122,19 +132,18 @@ namespace SoFunny.Server.Tests
         }
 
         [Fact]
-        public async Task HiddenPostPhotoIsRefusedToAnonymousCaller()
+        public async Task HiddenPostIsShownToItsOwnerOnly()
         {
             var client = await SignInAsync();
-            var postId = await NewPostAsync(client);
-            using (var scope = _factory.Services.CreateScope())
-            {
-                var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-                db.Posts.Find(postId).IsHidden = true;
-                db.SaveChanges();
-            }
+            var postId = await NewPostAsync(client, "Hidden");
+            UpdateDb(db => db.Posts.Find(postId).IsHidden = true);
+            var other = await SignInAsync();
 
             Assert.Equal(HttpStatusCode.Forbidden, (await _factory.CreateClient().GetAsync($"api/post/photo?postId={postId}")).StatusCode);
             Assert.Equal(HttpStatusCode.OK, (await client.GetAsync($"api/post/photo?postId={postId}")).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync($"api/post/info?postId={postId}")).StatusCode);
+            await PostInfoAsync(client, postId);
+            Assert.Empty((await ReadAsync(await other.GetAsync("api/post/search?query=%23hidden"))).EnumerateArray());
         }
 
         [Theory]
@@ -191,6 +200,17 @@ namespace SoFunny.Server.Tests
 
             var parent = (await PostInfoAsync(client, postId)).GetProperty("comments").EnumerateArray().Single(c => c.GetProperty("commentId").GetGuid() == parentId);
             Assert.Equal("Thanks", Assert.Single(parent.GetProperty("childComments").EnumerateArray()).GetProperty("text").GetString());
+        }
+
+        [Fact]
+        public async Task ModeratorCommentIsStored()
+        {
+            var client = await SignInAsync();
+            var postId = await NewPostAsync(client);
+            MakeModerator();
+
+            Assert.Equal(HttpStatusCode.OK, (await CommentAsync(client, new { guid = postId, text = "Mod says hi" })).StatusCode);
+            Assert.Equal("Mod says hi", (await PostInfoAsync(client, postId)).GetProperty("comments")[0].GetProperty("text").GetString());
         }
 
         [Fact]
@@ -252,8 +272,17 @@ namespace SoFunny.Server.Tests
             Assert.Equal("Feeling funny", me.GetProperty("status").GetString());
         }
 
+        [Fact]
+        public async Task UserListIsForModeratorsOnly()
+        {
+            var client = await SignInAsync();
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("api/user/list")).StatusCode);
+
+            MakeModerator();
+            Assert.Contains((await ReadAsync(await client.GetAsync("api/user/list"))).EnumerateArray(), u => u.GetProperty("username").GetString() == _email);
+        }
+
         [Theory]
-        [InlineData("api/user/list")]
         [InlineData("api/user/profile/{0}")]
         [InlineData("api/user/user-info?guid={0}")]
         public async Task UserRoutesShowTheUser(string url)
@@ -264,8 +293,7 @@ namespace SoFunny.Server.Tests
                 userId = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().Users.Single(u => u.Email == _email).Id;
 
             var body = await ReadAsync(await client.GetAsync(string.Format(url, userId)));
-            var user = body.ValueKind == JsonValueKind.Array ? body.EnumerateArray().Single(u => u.GetProperty("userId").GetGuid() == userId) : body;
-            Assert.Equal(_email, user.GetProperty("username").GetString());
+            Assert.Equal(_email, body.GetProperty("username").GetString());
         }
 
         [Fact]

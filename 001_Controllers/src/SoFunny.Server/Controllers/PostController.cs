@@ -147,6 +147,8 @@ namespace SoFunny.Server.Controllers
                 .FirstOrDefault(p => p.PostId == postId);
             if (post == null)
                 return NotFound("Post not found.");
+            if (post.IsHidden && !(user.AdminLevel > 0 || user.ModLevel > 0 || post.UserId == user.Id))
+                return Forbid();
 
             // 1UP vote status for the current user for this post
             var vote = post.Votes.FirstOrDefault(v => v.UserId == user.Id);
@@ -378,7 +380,7 @@ namespace SoFunny.Server.Controllers
             await using var db = new ApplicationDbContext(HttpContext.RequestServices.GetRequiredService<DbContextOptions<ApplicationDbContext>>());
 
             // Query with filters
-            var postsQuery = db.Posts.AsQueryable();
+            var postsQuery = db.Posts.Where(p => !p.IsHidden);
 
             // Tag filter
             if (tags != null && tags.Count > 0)
@@ -488,7 +490,6 @@ namespace SoFunny.Server.Controllers
             if (user.Role != "User")
             {
                 await LogModerationEvent(db, null, "Has sent a comment", model.Text, user);
-                return Ok();
             }
 
             // Load the word list

@@ -37,6 +37,9 @@ namespace SoFunny.Server.Controllers
         public async Task<IActionResult> GetAllUsers()
         {
             await using var db = new ApplicationDbContext(HttpContext.RequestServices.GetRequiredService<DbContextOptions<ApplicationDbContext>>());
+            var user = await GetCurrentUserAsync(db);
+            if (user.Role != "Moderator" && user.Role != "Admin")
+                return Forbid();
 
             var users = await db.Users
                 .Select(u => new
