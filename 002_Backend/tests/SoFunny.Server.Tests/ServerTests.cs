@@ -154,6 +154,17 @@ public class ServerTests : IClassFixture<ServerFactory>
         Assert.Contains(posts.EnumerateArray(), p => p.GetProperty("id").GetGuid() == postId);
     }
 
+    [Fact]
+    public async Task FeaturedCountsThePostComments()
+    {
+        var client = await SignInAsync();
+        var postId = await NewPostAsync(client);
+        await CommentAsync(client, new { guid = postId, text = "So funny" });
+
+        var posts = await ReadAsync(await client.GetAsync("api/post/featured?count=50"));
+        Assert.Equal(1, posts.EnumerateArray().Single(p => p.GetProperty("id").GetGuid() == postId).GetProperty("commentCount").GetInt32());
+    }
+
     [Theory]
     [InlineData("api/post/featured?count=51")]
     [InlineData("api/post/recent?count=301")]

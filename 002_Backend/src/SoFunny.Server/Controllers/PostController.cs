@@ -173,6 +173,7 @@ namespace SoFunny.Server.Controllers
             
             var posts = await _context.Posts
                 .Include(p => p.Creator)
+                .Include(p => p.Comments)
                 .Where(p => p.TimeCreated >= today)
                 .OrderByDescending(p => p.Score)
                 .Take(count)
