@@ -303,6 +303,7 @@ namespace SoFunny.Server.Tests
             var form = new MultipartFormDataContent { { new ByteArrayContent(Image), "file", "me.png" } };
 
             var path = (await ReadAsync(await client.PostAsync("api/user/my-avatar", form))).GetProperty("path").GetString();
+            await client.PostAsync("api/user/my-avatar", new MultipartFormDataContent { { new ByteArrayContent(Image), "file", "me.gif" } });
 
             var response = await client.GetAsync(path);
             Assert.Equal(Image, await response.Content.ReadAsByteArrayAsync());

@@ -95,6 +95,13 @@ namespace SoFunny.Server.Controllers
             await using var db = new ApplicationDbContext(HttpContext.RequestServices.GetRequiredService<DbContextOptions<ApplicationDbContext>>());
             var user = await GetCurrentUserAsync(db);
 
+            // File size & extension check
+            if (file.Length > 30 * 1024 * 1024) // 30 MB max
+                return BadRequest("File is too large");
+            var extension = Path.GetExtension(file.FileName)?.ToLowerInvariant();
+            if (string.IsNullOrEmpty(extension) || (extension != ".png" && extension != ".jpg" && extension != ".jpeg"))
+                return BadRequest("Only PNG/JPG/JPEG files are allowed");
+
             // Remove previous avatar from disk if exists
             if (!string.IsNullOrEmpty(user.ProfilePicturePath))
             {
@@ -104,13 +111,6 @@ namespace SoFunny.Server.Controllers
                     System.IO.File.Delete(prevPath);
                 }
             }
-
-            // File size & extension check
-            if (file.Length > 30 * 1024 * 1024) // 30 MB max
-                return BadRequest("File is too large");
-            var extension = Path.GetExtension(file.FileName)?.ToLowerInvariant();
-            if (string.IsNullOrEmpty(extension) || (extension != ".png" && extension != ".jpg" && extension != ".jpeg"))
-                return BadRequest("Only PNG/JPG/JPEG files are allowed");
 
             var newFileName = Path.GetRandomFileName().Replace(".", "") + extension;
             var filePath = Path.Combine(Constants.AvatarDirectory, newFileName);
