@@ -240,19 +240,19 @@ namespace SoFunny.Server.Controllers
             Response.Headers["Cache-Control"] = "private, max-age=3600";
             Response.Headers["ETag"] = $"\"{postId}\"";
 
-            // Optional: Last-Modified header
+            // Last-Modified header
             var lastModified = System.IO.File.GetLastWriteTimeUtc(fullPath);
             Response.Headers["Last-Modified"] = lastModified.ToString("R");
 
-            // Optional: Check If-None-Match header for ETag
+            // Check If-None-Match header for ETag
             if (Request.Headers.TryGetValue("If-None-Match", out var etag) && etag == $"\"{postId}\"")
-                return StatusCode(304);
+                return StatusCode(StatusCodes.Status304NotModified);
 
-            // Optional: Check If-Modified-Since header
+            // Check If-Modified-Since header
             if (Request.Headers.TryGetValue("If-Modified-Since", out var ifModifiedSince) &&
                 DateTime.TryParse(ifModifiedSince, out var ifModifiedSinceDate) &&
                 lastModified <= ifModifiedSinceDate)
-                return StatusCode(304);
+                return StatusCode(StatusCodes.Status304NotModified);
 
             var fileBytes = await System.IO.File.ReadAllBytesAsync(fullPath);
             return File(fileBytes, contentType);
@@ -358,12 +358,12 @@ namespace SoFunny.Server.Controllers
             if (sanitizedQuery.Length == 0)
                 return BadRequest("Query cannot be empty.");
 
-            // Extra: restrict length
+            // Restrict length
             if (sanitizedQuery.Length > 100)
                 return BadRequest("Query too long.");
 
-            List<string>? tags = null;
-            List<string>? words = null;
+            List<string> tags = null;
+            List<string> words = null;
 
             if (sanitizedQuery[0] == '#')
             {
@@ -486,7 +486,7 @@ namespace SoFunny.Server.Controllers
             if (user.IsBanned)
                 return BadRequest("You are banned from commenting.");
 
-            // Step 1: Check roles before moderation (stricter)
+            // Check roles before moderation (stricter)
             if (user.Role != "User")
             {
                 await LogModerationEvent(db, null, "Has sent a comment", model.Text, user);

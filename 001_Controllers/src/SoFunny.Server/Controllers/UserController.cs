@@ -152,7 +152,7 @@ namespace SoFunny.Server.Controllers
 
             await using var db = new ApplicationDbContext(HttpContext.RequestServices.GetRequiredService<DbContextOptions<ApplicationDbContext>>());
             var user = await GetCurrentUserAsync(db);
-            // Optionally sanitize and trim
+            // Sanitize and trim
             if (model.Status != null)
                 model.Status = System.Net.WebUtility.HtmlEncode(model.Status.Trim());
 

@@ -56,7 +56,7 @@ namespace SoFunny.Server.Controllers
             var downvotes = await db.Votes.CountAsync(v => v.PostId == post.PostId && !v.IsUpvote);
             long score = upvotes - downvotes; // Total score for the post
             long oldScore = post.TotalVotes; // Get the old score from the post object
-            post.TotalVotes = (int)(upvotes - downvotes); // Update the total votes count
+            post.TotalVotes = upvotes - downvotes; // Update the total votes count
             await db.SaveChangesAsync();
 
             if (oldScore < 5 && score >= 5) // If the user voted on a post that has a high score
