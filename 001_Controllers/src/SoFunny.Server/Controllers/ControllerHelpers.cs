@@ -1,7 +1,5 @@
 using System.Security.Claims;
-using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.StaticFiles;
-using Microsoft.EntityFrameworkCore;
 using SoFunny.Server.Data;
 using SoFunny.Server.Models;
 
@@ -44,20 +42,6 @@ namespace SoFunny.Server.Controllers
         {
             return PostController.LogModerationEvent(db, post, action, details, user);
         }
-
-        #region MyAvatar
-        [HttpGet("my-avatar")]
-        public async Task<IActionResult> GetProfilePicture()
-        {
-            await using var db = new ApplicationDbContext(HttpContext.RequestServices.GetRequiredService<DbContextOptions<ApplicationDbContext>>());
-            var user = await GetCurrentUserAsync(db);
-            if (string.IsNullOrEmpty(user.ProfilePicturePath))
-                return NotFound("Avatar not found.");
-
-            var fullPath = Path.GetFullPath(Path.Combine(Constants.AvatarDirectory, user.ProfilePicturePath));
-            return PhysicalFile(fullPath, PostController.GetContentTypeFromFileName(user.ProfilePicturePath));
-        }
-        #endregion
     }
 
     public partial class VoteController

@@ -86,6 +86,18 @@ namespace SoFunny.Server.Controllers
         }
         #endregion
         #region MyAvatar
+        [HttpGet("my-avatar")]
+        public async Task<IActionResult> GetProfilePicture()
+        {
+            await using var db = new ApplicationDbContext(HttpContext.RequestServices.GetRequiredService<DbContextOptions<ApplicationDbContext>>());
+            var user = await GetCurrentUserAsync(db);
+            if (string.IsNullOrEmpty(user.ProfilePicturePath))
+                return NotFound("Avatar not found.");
+
+            var fullPath = Path.GetFullPath(Path.Combine(Constants.AvatarDirectory, user.ProfilePicturePath));
+            return PhysicalFile(fullPath, PostController.GetContentTypeFromFileName(user.ProfilePicturePath));
+        }
+
         [HttpPost("my-avatar")]
         public async Task<IActionResult> UploadProfilePicture(IFormFile file)
         {
