@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore;
 using SoFunny.Server.Data;
 using SoFunny.Server.Models;
 using Microsoft.AspNetCore.Identity;
-using System.Security.Claims;
 using SixLabors.ImageSharp;
 
 namespace SoFunny.Server.Controllers
@@ -30,10 +29,7 @@ namespace SoFunny.Server.Controllers
 
         private async Task<ApplicationUser> GetCurrentUser()
         {
-            var userId = User.FindFirstValue(ClaimTypes.NameIdentifier);
-            var user = await _userManager.GetUserAsync(User);
-            
-            return user;
+            return await _userManager.GetUserAsync(User);
         }
 
         public class CreateNewPostModel
@@ -84,7 +80,7 @@ namespace SoFunny.Server.Controllers
 
             post.PathOnDisk = Path.Combine(uploadsFolderPath, post.Id.ToString());
 
-            var image = SixLabors.ImageSharp.Image.Load(model.File.OpenReadStream());
+            var image = Image.Load(model.File.OpenReadStream());
             MemoryStream memoryStream = new MemoryStream();
             image.SaveAsPng(memoryStream);
             image.Dispose();

@@ -1,4 +1,3 @@
-using System.Security.Claims;
 using System.ComponentModel.DataAnnotations;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
@@ -31,9 +30,7 @@ public class UserController : ControllerBase
 
     private async Task<ApplicationUser> GetCurrentUser()
     {
-        var userId = User.FindFirstValue(ClaimTypes.NameIdentifier);
-        var user = await _userManager.GetUserAsync(User);
-        return user;
+        return await _userManager.GetUserAsync(User);
     }
 
     [HttpGet("me")]
